@@ -10,7 +10,7 @@ using UnityEngine.Purchasing.Security;
 
 namespace Acme.Market
 {
-    public class UnityIapProvider : IStoreListener, IMarketProvider
+    public class UnityIapProvider : IStoreListener, IMarketProvider, IStoreProvider
     {
         private IStoreController _storeController;
         private IExtensionProvider _storeExtensionProvider;
@@ -53,6 +53,10 @@ namespace Acme.Market
         private Action<MarketUid> _onCompleteSubscribtion;
         private Action _onReturn;
         private Action _onFail;
+        private Action<bool> _onInitialize;
+        private Action<MarketUid, UnityEngine.Purchasing.Product> _onBought;
+        private Action<MarketUid> _onBoughtFail;
+        private Action<MarketUid> _onDeferred;
 
         public void Listen(Action<MarketUid> onGoods, Action<MarketUid> onSubscribtion)
         {
@@ -70,6 +74,16 @@ namespace Acme.Market
 
 
         #region Initialize
+
+        public void Initialize(Action<bool> onInitialize, Action<MarketUid, UnityEngine.Purchasing.Product> onBought,
+            Action<MarketUid> onBoughtFail, Action<MarketUid> onDeferred)
+        {
+            _onInitialize = onInitialize;
+            _onBought = onBought;
+            _onBoughtFail = onBoughtFail;
+            _onDeferred = onDeferred;
+            Initialize();
+        }
 
         public void Initialize()
         {
@@ -106,11 +120,16 @@ namespace Acme.Market
                 _inventory.Set(inventoryProduct,
                     _inventory.Has(inventoryProduct) || product.hasReceipt ? 1 : 0);
             }
+
+            extensions.GetExtension<IAppleExtensions>().RegisterPurchaseDeferredListener(product =>
+                _onDeferred?.Invoke(_uids.ByProduct(product.definition.id)));
+            _onInitialize?.Invoke(true);
         }
 
         public void OnInitializeFailed(InitializationFailureReason error)
         {
             D.Error("IAP Error: ", error);
+            _onInitialize?.Invoke(false);
         }
 
         #endregion
@@ -135,7 +154,8 @@ namespace Acme.Market
             foreach (var marketUid in _awaitGoods)
                 if (marketUid.PlatformUid == uid)
                 {
-                    _onCompleteGoods.Invoke(marketUid);
+                    _onCompleteGoods?.Invoke(marketUid);
+                    _onBought?.Invoke(marketUid, args.purchasedProduct);
                     _awaitGoods.Remove(marketUid);
                     SendAnalytics(marketUid, args);
                     _storeController.ConfirmPendingPurchase(args.purchasedProduct);
@@ -146,7 +166,8 @@ namespace Acme.Market
             foreach (var marketUid in _awaitSubscribtions)
                 if (marketUid.PlatformUid == uid)
                 {
-                    _onCompleteSubscribtion.Invoke(marketUid);
+                    _onCompleteSubscribtion?.Invoke(marketUid);
+                    _onBought?.Invoke(marketUid, args.purchasedProduct);
                     _awaitSubscribtions.Remove(marketUid);
                     SendAnalytics(marketUid, args);
                     _onReturn?.Invoke();
@@ -156,7 +177,8 @@ namespace Acme.Market
             var marketUid1 = _uids.All.FirstOrDefault(x => x.PlatformUid == uid);
             if (marketUid1 != null)
             {
-                _onCompleteGoods.Invoke(marketUid1);
+                _onCompleteGoods?.Invoke(marketUid1);
+                _onBought?.Invoke(marketUid1, args.purchasedProduct);
                 SendAnalytics(marketUid1, args);
                 _onReturn?.Invoke();
                 return PurchaseProcessingResult.Complete;
@@ -174,9 +196,9 @@ namespace Acme.Market
 
 
             var data = "{"
-                       + "\"name\":\"" + good.Uid + "\","
+                       + "\"name\":\"" + good?.Uid + "\","
                        + "\"item\":\"" + uid.PlatformUid + "\","
-                       + "\"quantity\":\"" + good.Reward[0].Amount + "\","
+                       + "\"quantity\":\"" + good?.Reward[0].Amount + "\","
                        + "\"cost\":\"" + args.purchasedProduct.metadata.localizedPrice
                            .ToString(CultureInfo.InvariantCulture) + "\"}";
 
@@ -253,6 +275,33 @@ namespace Acme.Market
             }
         }
 
+        public void Buy(MarketUid uid)
+        {
+            Buy(uid, null, () => _onBoughtFail?.Invoke(uid));
+        }
+
+        public bool CanBuy(MarketUid uid)
+        {
+            var product = IsInitialized ? _storeController.products.WithID(uid.PlatformUid) : null;
+            return product != null && product.availableToPurchase;
+        }
+
+        public void CompleteProduct(UnityEngine.Purchasing.Product product)
+        {
+            _storeController.ConfirmPendingPurchase(product);
+        }
+
+        public ProductMetadata GetMetaData(MarketUid uid)
+        {
+            return _storeController.products.WithID(uid.PlatformUid).metadata;
+        }
+
+        public SubscriptionInfo GetSubscriptionData(MarketUid uid, out UnityEngine.Purchasing.Product product)
+        {
+            product = _storeController.products.WithID(uid.PlatformUid);
+            return product.hasReceipt ? new SubscriptionManager(product, null).getSubscriptionInfo() : null;
+        }
+
         public void Subscribe(MarketUid uid)
         {
             _awaitSubscribtions.Add(uid);
@@ -261,13 +310,15 @@ namespace Acme.Market
             _storeController.InitiatePurchase(product);
         }
 
-        public void Restore()
+        public void Restore(Action<bool> callback = null)
         {
             if (!IsInitialized)
             {
                 Debug.LogError("RestorePurchases FAIL. Not initialized.");
                 return;
             }
+
+            _storeExtensionProvider.GetExtension<IAppleExtensions>().RestoreTransactions(callback);
         }
 
 
