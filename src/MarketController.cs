@@ -140,7 +140,7 @@ namespace Acme.Market
         {
             D.Log("[Unity] MarketController: Buy: isInit = ", _isStoreInitialized,
                 ", canBuy = ", CanBuy(goods));
-            if (!_isStoreInitialized && !CanBuy(goods))
+            if (!_isStoreInitialized || !CanBuy(goods))
             {
                 onComplete.Invoke(goods, Response.InternalError);
                 return;
@@ -166,7 +166,7 @@ namespace Acme.Market
         {
             D.Log("[Unity] MarketController: Subscribe: isInit = ", _isStoreInitialized,
                 ", canBuy = ", CanBuy(subscription));
-            if (!_isStoreInitialized && !CanBuy(subscription))
+            if (!_isStoreInitialized || !CanBuy(subscription))
             {
                 onComplete.Invoke(subscription, Response.InternalError);
                 return;

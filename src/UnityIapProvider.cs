@@ -242,6 +242,8 @@ namespace Acme.Market
 
         public void OnPurchaseFailed(UnityEngine.Purchasing.Product product, PurchaseFailureReason failureReason)
         {
+            _awaitGoods.RemoveAll(x => x.PlatformUid == product.definition.id);
+            _awaitSubscribtions.RemoveAll(x => x.PlatformUid == product.definition.id);
             _onReturn?.Invoke();
             _onFail?.Invoke();
         }
@@ -257,10 +259,10 @@ namespace Acme.Market
             if (IsInitialized)
             {
                 _onFail = onFail;
-                _awaitGoods.Add(uid);
                 var product = _storeController.products.WithID(uid.PlatformUid);
                 if (product != null && product.availableToPurchase)
                 {
+                    _awaitGoods.Add(uid);
                     _onReturn = onReturn;
                     _storeController.InitiatePurchase(product);
                 }
@@ -304,6 +306,12 @@ namespace Acme.Market
 
         public void Subscribe(MarketUid uid)
         {
+            if (!IsInitialized)
+            {
+                Debug.LogError("Subscribe FAIL. Not initialized.");
+                return;
+            }
+
             _awaitSubscribtions.Add(uid);
 
             var product = _storeController.products.WithID(uid.PlatformUid);
