@@ -174,12 +174,12 @@ namespace Acme.Market
                     return PurchaseProcessingResult.Complete;
                 }
 
-            var marketUid1 = _uids.All.FirstOrDefault(x => x.PlatformUid == uid);
-            if (marketUid1 != null)
+            var unawaitedUid = _uids.All.FirstOrDefault(x => x.PlatformUid == uid);
+            if (unawaitedUid != null)
             {
-                _onCompleteGoods?.Invoke(marketUid1);
-                _onBought?.Invoke(marketUid1, args.purchasedProduct);
-                SendAnalytics(marketUid1, args);
+                _onCompleteGoods?.Invoke(unawaitedUid);
+                _onBought?.Invoke(unawaitedUid, args.purchasedProduct);
+                SendAnalytics(unawaitedUid, args);
                 _onReturn?.Invoke();
                 return PurchaseProcessingResult.Complete;
             }
